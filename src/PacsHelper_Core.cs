@@ -406,10 +406,10 @@ namespace PacsHelper
         private const int VK_LBUTTON = 1;
         [DllImport("user32.dll")] private static extern short GetAsyncKeyState(int vKey);
         [DllImport("user32.dll")] private static extern bool GetCursorPos(out POINT p);
-        [DllImport("user32.dll")] private static extern bool GetGUIThreadInfo(uint t, ref GUITHREADINFO i);
+        [DllImport("user32.dll")] public static extern bool GetGUIThreadInfo(uint t, ref GUITHREADINFO i);
 
         [StructLayout(LayoutKind.Sequential)]
-        private struct GUITHREADINFO
+        public struct GUITHREADINFO
         {
             public int cbSize; public uint flags; public IntPtr hwndActive, hwndFocus, hwndCapture,
                 hwndMenuOwner, hwndMoveSize, hwndCaret; public RECT rcCaret;

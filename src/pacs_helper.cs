@@ -101,6 +101,13 @@ namespace PacsHelper
         }
     }
 
+    /* ---------------- Win32 结构 ---------------- */
+    [StructLayout(LayoutKind.Sequential)]
+    public struct POINT { public int X, Y; }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct RECT { public int Left, Top, Right, Bottom; }
+
     /* ---------------- 用户32 ---------------- */
     public static class W32
     {
@@ -183,6 +190,9 @@ namespace PacsHelper
         [DllImport("user32.dll")] public static extern IntPtr GetAncestor(IntPtr h, uint flags);
         [DllImport("user32.dll")] public static extern bool AttachThreadInput(uint idAttach, uint idAttachTo, bool fAttach);
         [DllImport("kernel32.dll")] public static extern uint GetCurrentThreadId();
+        // 模拟输入（Input 用）
+        [DllImport("user32.dll")] public static extern uint SendInput(uint n, INPUT[] inputs, int cbSize);
+        [DllImport("user32.dll")] public static extern bool SetCursorPos(int x, int y);
 
         // 覆盖层窗口（点击穿透、光标覆盖、屏幕取色、贴屏截图等）要全部排除
         public static bool IsOverlay(IntPtr h)
