@@ -214,7 +214,7 @@ namespace PacsHelper
         }
 
         // ---- 剪贴板 ----
-        // 放文字到剪贴板，被占用时重试几次；一直占着返回 false
+        // 放文字到剪贴板，被占用或没放上时重试几次；一直不行返回 false
         public static bool ClipSet(string text)
         {
             for (int i = 0; i < 5; i++)
@@ -222,7 +222,8 @@ namespace PacsHelper
                 try
                 {
                     if (string.IsNullOrEmpty(text)) Clipboard.Clear(); else Clipboard.SetText(text);
-                    return true;
+                    // 回读确认：剪贴板里真是这段文字了才算放好
+                    if (Clipboard.GetText() == (text ?? "")) return true;
                 }
                 catch (Exception e) { Log.Info("剪贴板被占用(" + (i + 1) + "): " + e.Message); Thread.Sleep(100); }
             }

@@ -13,12 +13,51 @@ public class Sandbox
     public static readonly string Root = FindRoot();
     public readonly string Dir, Home, CfgPath;
 
-    public Sandbox()
+    public readonly string DesktopFile;
+    static Process kpacs;
+
+    /// <summary>A fresh copy of the sample stand-in desktop, and a running process named KPACS that its windows belong to.</summary>
+    public Sandbox(string cfg = null)
     {
         Dir = Path.Combine(Path.GetTempPath(), "pacs_test_" + Guid.NewGuid().ToString("N"));
         Home = Path.Combine(Dir, "home");
         Directory.CreateDirectory(Path.Combine(Home, "Desktop"));
         CfgPath = Path.Combine(Dir, "pacs_rects.ini");
+        if (cfg != null) File.WriteAllText(CfgPath, cfg);
+        DesktopFile = Path.Combine(Dir, "desktop.txt");
+        File.Copy(Path.Combine(Root, "stubs", "desktop.txt"), DesktopFile);
+        if (kpacs == null)
+        {
+            string exe = Path.Combine(Dir, "KPACS");
+            File.Copy("/bin/sleep", exe);
+            Process.Start("chmod", "+x " + exe).WaitForExit();
+            kpacs = Process.Start(exe, "infinity");
+            AppDomain.CurrentDomain.DomainUnload += delegate { kpacs.Kill(); };
+        }
+    }
+
+    public string Desktop { get { return File.ReadAllText(DesktopFile); } set { File.WriteAllText(DesktopFile, value); } }
+    public string Cfg { get { return File.ReadAllText(CfgPath); } }
+    public string Report(string name) { return File.ReadAllText(Path.Combine(Home, "Desktop", name)); }
+
+    public static string B64(string s) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(s)); }
+
+    /// <summary>Waits until the program's log holds the text (the overlay or hint bar is up).</summary>
+    public void WaitLog(string text)
+    {
+        string log = Path.Combine(Dir, "pacs_helper.log");
+        for (int i = 0; i < 200; i++)
+        {
+            if (File.Exists(log) && File.ReadAllText(log).Contains(text)) { System.Threading.Thread.Sleep(300); return; }
+            System.Threading.Thread.Sleep(100);
+        }
+        throw new TimeoutException(text);
+    }
+
+    /// <summary>Mouse and keys on the X display, as a person would make them.</summary>
+    public static void Xdo(string args)
+    {
+        Process.Start("xdotool", args).WaitForExit();
     }
 
     static string FindRoot()
@@ -31,22 +70,31 @@ public class Sandbox
     public int Code;
     public string Out;
 
-    public string Run(params string[] args)
+    public Process Start(params string[] args)
     {
         var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Root, "bin", "pacs_helper.exe") + "\" " + string.Join(" ", args));
         psi.UseShellExecute = false;
         psi.RedirectStandardOutput = true;
         psi.StandardOutputEncoding = Encoding.UTF8;
         psi.EnvironmentVariables["HOME"] = Home;
+        psi.EnvironmentVariables["TMPDIR"] = Dir;
         psi.EnvironmentVariables["RRS_PACS_CFG"] = CfgPath;
-        using (var p = Process.Start(psi))
-        {
-            Out = p.StandardOutput.ReadToEnd().Replace("\uFEFF", "");
-            if (!p.WaitForExit(120000)) p.Kill();
-            Code = p.ExitCode;
-        }
+        psi.EnvironmentVariables["PACS_DESKTOP"] = DesktopFile;
+        return Process.Start(psi);
+    }
+
+    public string Finish(Process p)
+    {
+        var read = p.StandardOutput.ReadToEndAsync();
+        if (!p.WaitForExit(120000)) p.Kill();
+        p.WaitForExit();
+        Out = read.Result.Replace("\uFEFF", "");
+        Code = p.ExitCode;
+        p.Dispose();
         return Out;
     }
+
+    public string Run(params string[] args) { return Finish(Start(args)); }
 }
 
 public class RunTests
