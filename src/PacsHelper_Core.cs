@@ -97,9 +97,12 @@ namespace PacsHelper
         private interface IUIAutomationLegacyIAccessiblePattern
         {
             /// <summary>
-            /// The slot order matters here too. get_CurrentValue is used by Probe and depends on
-            /// the three entries above it.
+            /// The slot order matters here too. Select and DoDefaultAction are declared only to
+            /// hold their positions; get_CurrentValue is used by Probe and depends on the five
+            /// entries above it.
             /// </summary>
+            [PreserveSig] int Select(int flagsSelect);
+            [PreserveSig] int DoDefaultAction();
             [PreserveSig] int SetValue([MarshalAs(UnmanagedType.BStr)] string val);
             [PreserveSig] int get_CurrentChildId(out int id);
             [PreserveSig] int get_CurrentName([MarshalAs(UnmanagedType.BStr)] out string v);
@@ -142,7 +145,7 @@ namespace PacsHelper
             [PreserveSig] int GetText(int maxLength, [MarshalAs(UnmanagedType.BStr)] out string txt);
         }
 
-        [ComImport, Guid("54fcb24b-e18e-47a2-b4d3-eccbe77599a2"),
+        [ComImport, Guid("a94cd8b1-0844-4cd6-9d2d-640537ab39e9"),
          InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         private interface IUIAutomationValuePattern
         {
@@ -216,7 +219,7 @@ namespace PacsHelper
                 IUIAutomationElement el; POINT pt; pt.X = x; pt.Y = y;
                 if (u.ElementFromPoint(pt, out el) != 0 || el == null) return false;
                 // 1) ValuePattern
-                Guid vid = new Guid("54fcb24b-e18e-47a2-b4d3-eccbe77599a2");
+                Guid vid = new Guid("a94cd8b1-0844-4cd6-9d2d-640537ab39e9");
                 IntPtr pv;
                 if (el.GetCurrentPatternAs(UIA_ValuePatternId, ref vid, out pv) == 0 && pv != IntPtr.Zero)
                 {
@@ -291,7 +294,7 @@ namespace PacsHelper
               .Append(" 类名=[").Append(Prop(el, UIA_ClassNamePropertyId)).Append("]")
               .Append(" 可用=").Append(Prop(el, UIA_IsEnabledPropertyId));
             // ValuePattern：通过 GetCurrentPatternAs 按 IID 取
-            Guid vid = new Guid("54fcb24b-e18e-47a2-b4d3-eccbe77599a2");
+            Guid vid = new Guid("a94cd8b1-0844-4cd6-9d2d-640537ab39e9");
             IntPtr pv = IntPtr.Zero; int hrV = el.GetCurrentPatternAs(UIA_ValuePatternId, ref vid, out pv);
             r = hrV;
             sb.Append("\r\n  GetCurrentPatternAs(Value) hr=0x").Append(hrV.ToString("X8")).Append(" ptr=").Append(pv != IntPtr.Zero);

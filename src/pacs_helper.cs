@@ -532,8 +532,9 @@ namespace PacsHelper
             };
             // Blocked names are matched as substrings and checked before anything else, so a class
             // containing any listed piece gets 0 even if it also looks like an editor.
+            // "time" is taken out first, so "ime" does not block a date/time control.
             for (int i = 0; i < blocked.Length; i++)
-                if (c.IndexOf(blocked[i]) >= 0) return 0;
+                if (c.Replace("time", "").IndexOf(blocked[i]) >= 0) return 0;
             // Exact editor classes, any richedit prefix, and any textedit or cxtext substring rank
             // 4; any other class containing "edit" ranks 3.
             if (c == "edit" || c == "richedit" || c.StartsWith("richedit") ||
@@ -768,10 +769,11 @@ namespace PacsHelper
             {
                 POINT pt = new POINT(); pt.X = x; pt.Y = y;
                 object a2, c2;
-                W32.AccessibleObjectFromPoint(pt, out a2, out c2);
+                if (W32.AccessibleObjectFromPoint(pt, out a2, out c2) == 0 && a2 != null) { acc = a2; child = c2; }
             }
             catch { }
-            // child is null here, so Prop asks for id 0, the object itself. An empty value returns
+            // A simple child id from the second lookup (a list item, a cell) reads that child's
+            // value; otherwise Prop asks for id 0, the object itself. An empty value returns
             // null, so callers cannot tell empty from unreadable.
             string v = Prop(acc, "accValue", child);
             return (v != null && v.Length > 0) ? v : null;
