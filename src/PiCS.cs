@@ -107,7 +107,7 @@ namespace PacsHelper
             try
             {
                 string dir = Path.GetDirectoryName(FilePath);
-                if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
+                if (dir != "" && !Directory.Exists(dir)) Directory.CreateDirectory(dir);
                 var sb = new StringBuilder();
                 sb.Append("mode=").Append(Mode).Append("\r\n");
                 sb.Append("channel=").Append(Channel).Append("\r\n");
@@ -217,8 +217,15 @@ namespace PacsHelper
                     Cancelled = true;
                     Close();
                 };
+                FormClosed += delegate { t.Dispose(); };
                 t.Start();
             }
+        }
+
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            base.OnFormClosed(e);
+            _font.Dispose(); _bg.Dispose(); _fg.Dispose();
         }
 
         protected override void OnPaint(PaintEventArgs e)
