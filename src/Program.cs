@@ -192,8 +192,8 @@ namespace PacsHelper
                         oOut = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "一键诊断_请发给我.txt");
                         System.IO.File.WriteAllText(oOut, os.ToString(), new System.Text.UTF8Encoding(true));
                     }
-                    catch (Exception ex) { Log.Ex("onediag", ex); }
-                    Console.WriteLine("已写出：" + oOut);
+                    catch (Exception ex) { Log.Ex("onediag", ex); oOut = null; }
+                    Console.WriteLine(oOut != null ? "已写出：" + oOut : "写入失败，见日志：" + Log.LogFile);
                     return 0;
                 }
                 if (action == "menuprobe")
@@ -227,9 +227,9 @@ namespace PacsHelper
                         mpOut = System.IO.Path.Combine(mpDir, "右键菜单探测_请发给我.txt");
                         System.IO.File.WriteAllText(mpOut, mp.ToString(), new System.Text.UTF8Encoding(true));
                     }
-                    catch (Exception mex) { Log.Ex("menuprobe", mex); }
+                    catch (Exception mex) { Log.Ex("menuprobe", mex); mpOut = null; }
                     Console.WriteLine(mp.ToString());
-                    Console.WriteLine("已写出：" + mpOut);
+                    Console.WriteLine(mpOut != null ? "已写出：" + mpOut : "写入失败，见日志：" + Log.LogFile);
                     return 0;
                 }
                 if (action == "uiaprobe")
@@ -270,9 +270,9 @@ namespace PacsHelper
                         upOut = System.IO.Path.Combine(upDir, "UIA探测_请发给我.txt");
                         System.IO.File.WriteAllText(upOut, up.ToString(), new System.Text.UTF8Encoding(true));
                     }
-                    catch (Exception uex) { Log.Ex("uiaprobe", uex); }
+                    catch (Exception uex) { Log.Ex("uiaprobe", uex); upOut = null; }
                     Console.WriteLine(up.ToString());
-                    Console.WriteLine("已写出：" + upOut);
+                    Console.WriteLine(upOut != null ? "已写出：" + upOut : "写入失败，见日志：" + Log.LogFile);
                     return 0;
                 }
                 if (action == "uia")
@@ -536,9 +536,9 @@ namespace PacsHelper
                 outPath = System.IO.Path.Combine(desk, "PACS控件树_请发给我.txt");
                 System.IO.File.WriteAllText(outPath, sb.ToString(), new System.Text.UTF8Encoding(true));
             }
-            catch (Exception ex) { Log.Ex("Tree", ex); }
+            catch (Exception ex) { Log.Ex("Tree", ex); outPath = null; }
             Log.Info("控件树已写出: " + outPath);
-            Console.WriteLine("已导出控件树：" + outPath);
+            Console.WriteLine(outPath != null ? "已导出控件树：" + outPath : "写入失败，见日志：" + Log.LogFile);
             return 0;
         }
 
@@ -582,7 +582,8 @@ namespace PacsHelper
 
         /// <summary>
         /// 把一块内容（影像所见或诊断意见）送进框选时记下的那块位置：点进去、光标移到末尾，
-        /// 依次试 paste/menupaste/wmchar/type，回读正文里这段开头出现的次数变多就算写进去了。
+        /// 依次试 paste/menupaste/wmchar/type，回读正文里这段开头出现的次数变多就算写进去了；
+        /// 正文读不到时只送一次，不核对。
         /// </summary>
         static int SendOneAction(string[] args)
         {
@@ -621,7 +622,8 @@ namespace PacsHelper
                 Thread.Sleep(260);
             }
 
-            string before = Safe(ReadWholeDoc(w, rect, Cfg.Channel));
+            string beforeDoc = ReadWholeDoc(w, rect, Cfg.Channel);
+            string before = Safe(beforeDoc);
             string probe = text.Length >= 6 ? text.Substring(0, 6) : text;
             int countBefore = CountOf(Norm(before), Norm(probe));
             IDataObject savedClip = Input.SnapClip();
@@ -647,17 +649,19 @@ namespace PacsHelper
                 string after = Safe(ReadWholeDoc(w, rect, Cfg.Channel));
                 countAfter = CountOf(Norm(after), Norm(probe));
                 used = plan[i];
-                if (countAfter > countBefore) break;
+                // 读不到正文就没法核对：只送一次，免得换方式重复插入
+                if (countAfter > countBefore || beforeDoc == null) break;
                 Log.Info("sendone 用 " + plan[i] + " 没写进去，换下一种（字段=" + field + "）");
             }
             Input.RestoreClip(savedClip, text);
 
-            if (countAfter > countBefore)
+            if (countAfter > countBefore || beforeDoc == null)
             {
                 Cfg.AssistMode = used; Cfg.Save();
                 Console.WriteLine("{\"success\":true,\"field\":" + Json.Esc(field) + ",\"used\":" + Json.Esc(used)
                     + ",\"chars\":" + text.Length + ",\"message\":"
-                    + Json.Esc("已送到「" + (field == "opinion" ? "诊断意见" : "影像所见") + "」（" + text.Length + " 字）") + "}");
+                    + Json.Esc("已送到「" + (field == "opinion" ? "诊断意见" : "影像所见") + "」（" + text.Length + " 字）"
+                        + (beforeDoc == null ? "。读不到 PACS 正文，没法自动核对，扫一眼即可" : "")) + "}");
                 return 0;
             }
             try { Clipboard.SetText(text); } catch (Exception) { }
@@ -773,7 +777,7 @@ namespace PacsHelper
         ///   paste  程序灌剪贴板 → 粘贴（整段一次填入）
         ///   type   程序把整段文字键入进去（不依赖剪贴板）
         /// 字段①=影像所见（Cfg.Finding）字段②=诊断意见（Cfg.Opinion），各点一回。
-        /// 写完后回读正文，两段开头都出现才算成功。
+        /// 写完后回读正文，两段开头出现的次数都比写之前多才算成功。
         /// </summary>
         static int AssistAction(string[] args)
         {
@@ -803,6 +807,7 @@ namespace PacsHelper
             }
             int[] rect = new int[] { w1.R.Left, w1.R.Top, w1.R.Right, w1.R.Bottom };  // 正文区（整个编辑域）
             Log.Info("assist 字段框=" + ShowRect(Cfg.Finding) + " 正文区=" + ShowRect(rect));
+            string before = Safe(ReadWholeDoc(w1, Cfg.Finding, Cfg.Channel));   // 写之前的正文：校验要看开头出现的次数变多
 
             var panel = new AssistPanel();
             // 提示条放在工作区底部居中，不遮挡字段①
@@ -820,7 +825,6 @@ namespace PacsHelper
 
             bool ok = false;
             string used = "";
-            string backContent = "";
             for (int attempt = 0; attempt < plan.Length && !ok; attempt++)
             {
                 string st = plan[attempt];
@@ -849,10 +853,9 @@ namespace PacsHelper
                 string back = rok ? Safe(ReadWholeDoc(rw, Cfg.Finding, Cfg.Channel)) : "";
                 string need1 = f.Length >= 4 ? f.Substring(0, 4) : f;
                 string need2 = g.Length >= 4 ? g.Substring(0, 4) : g;
-                ok = (need1.Length == 0 || Norm(back).IndexOf(Norm(need1)) >= 0)
-                  && (need2.Length == 0 || Norm(back).IndexOf(Norm(need2)) >= 0);
+                ok = (need1.Length == 0 || CountOf(Norm(back), Norm(need1)) > CountOf(Norm(before), Norm(need1)))
+                  && (need2.Length == 0 || CountOf(Norm(back), Norm(need2)) > CountOf(Norm(before), Norm(need2)));
                 used = st;
-                backContent = back;
                 Log.Info("assist 方式=" + st + " 校验=" + ok + " 回读长度=" + back.Length);
             }
 
@@ -863,7 +866,8 @@ namespace PacsHelper
                 Console.WriteLine("{\"success\":true,\"message\":" + Json.Esc("「点哪打哪」已写入并通过校验（方式：" + (used == "paste" ? "一次性粘贴" : "逐字输入") + "）") + "}");
                 return 0;
             }
-            Input.ClipSet(backContent);
+            Doc.Parts bp = Doc.Split(before);
+            Input.ClipSet(bp.Ok ? Doc.Merge(bp, f, g) : (f + "\r\n" + g).Trim());
             Console.WriteLine("{\"success\":false,\"message\":" + Json.Esc("「点哪打哪」写入后 PACS 正文没有变化。\n可能原因：点的位置不是书写区（点在标题字/受保护区域上不会有插入点），或这份报告不可编辑。\n也可以手动粘一次：点进 PACS 正文 → Ctrl+A → Ctrl+V（剪贴板已放好整篇报告）") + "}");
             return 0;
         }
@@ -1056,9 +1060,9 @@ namespace PacsHelper
                 if (!overlapBig && Covers(w1, r1) && Covers(w1, r2))
                 {
                     string sv = W32.ReadText(w1.H); string ch = "win";
-                    if (string.IsNullOrEmpty(sv)) { Log.Info("WM_GETTEXT 读不到正文，改试剪贴板通道（强制前台→点两次→全选→复制）"); sv = Safe(ClipReadFrom(w1.H, r1)); ch = "clip"; }
+                    if (string.IsNullOrEmpty(sv)) { Log.Info("WM_GETTEXT 读不到正文，改试剪贴板通道（强制前台→点两次→全选→复制）"); sv = ClipReadFrom(w1.H, r1); ch = "clip"; }
                     Doc.Parts docp = Doc.Split(sv);
-                    Cfg.Mode = "single"; Cfg.Channel = ch; Cfg.Empty = string.IsNullOrEmpty(sv) ? 1 : 0;
+                    Cfg.Mode = "single"; Cfg.Channel = ch; Cfg.Empty = sv == "" ? 1 : 0;   // null = 读不到，不算空正文
                     Cfg.Finding = r1; Cfg.Opinion = r2;
                     Cfg.FindingCh = "win"; Cfg.OpinionCh = "win";
                     Cfg.FindingPrio = w1.Prio; Cfg.OpinionPrio = w1.Prio;
@@ -1082,7 +1086,7 @@ namespace PacsHelper
                             "读到正文(" + Safe(sv).Length + "字)=[" + Trim(OneLine(Safe(sv)), 600) + "]");
                         Console.WriteLine("{\"success\":true,\"finding_text\":\"\",\"opinion_text\":\"\",\"mode\":\"single\",\"message\":" +
                             Json.Esc("框选成功（没读到你报告里的标题文字，但这不影响写入：推送时会提示你点一下书写区，我自动填字）。\n"
-                                + "诊断文件已写到桌面：" + Safe(dump3)) + ",\"config\":{\"finding_rect\":" + Json.Arr(r1) + ",\"opinion_rect\":" + Json.Arr(r2) + "}}");
+                                + "诊断文件" + DumpWhere(dump3)) + ",\"config\":{\"finding_rect\":" + Json.Arr(r1) + ",\"opinion_rect\":" + Json.Arr(r2) + "}}");
                     }
                     return 0;
                 }
@@ -1256,12 +1260,15 @@ namespace PacsHelper
             return sb.ToString();
         }
 
+        // DumpFrames 的结果怎么告诉用户：写不到桌面时内容只在日志里
+        static string DumpWhere(string path) { return path != null ? "已写到桌面：" + path : "没能写到桌面，已记进日志：" + Log.LogFile; }
+
         static string DumpFrames(string reason, int[] r1, int[] r2)
         {
             return DumpFrames(reason, r1, r2, null);
         }
 
-        /// <summary>把两个框的候选控件、框中心归属、MSAA、焦点与顶层窗口写到桌面诊断文件，返回文件路径。</summary>
+        /// <summary>把两个框的候选控件、框中心归属、MSAA、焦点与顶层窗口写到桌面诊断文件，返回文件路径；写不成返回 null。</summary>
         static string DumpFrames(string reason, int[] r1, int[] r2, string extra)
         {
             var sb = new System.Text.StringBuilder();
@@ -1326,7 +1333,7 @@ namespace PacsHelper
                 outPath = System.IO.Path.Combine(desk, "PACS诊断_请发给我.txt");
                 System.IO.File.WriteAllText(outPath, sb.ToString(), new System.Text.UTF8Encoding(true));
             }
-            catch (Exception ex) { Log.Ex("DumpFrames", ex); }
+            catch (Exception ex) { Log.Ex("DumpFrames", ex); outPath = null; }
             Log.Info("框选诊断已写出: " + outPath);
             Log.Info("---- 诊断内容开始 ----\r\n" + sb.ToString() + "---- 诊断内容结束 ----");
             return outPath;
@@ -1641,7 +1648,7 @@ namespace PacsHelper
                 {
                     string dump0 = DumpFrames("single 模式提取：正文里找不到【影像所见/检查所见】【诊断意见/结论】标题", Cfg.Finding, Cfg.Opinion);
                     Console.WriteLine("{\"success\":false,\"message\":" + Json.Esc("读到了报告正文，但里面没有【影像所见/检查所见】和【诊断意见/结论】标题，没法自动分段。\n"
-                        + "正文前 200 字：" + Trim(OneLine(doc), 200) + "\n\n诊断信息已写到桌面：" + Safe(dump0) + "，请发我。")
+                        + "正文前 200 字：" + Trim(OneLine(doc), 200) + "\n\n诊断信息" + DumpWhere(dump0) + "，请发我。")
                         + ",\"dump\":" + Json.Esc(Safe(dump0)) + ",\"exam\":\"\"}");
                     return 0;
                 }
@@ -1695,8 +1702,8 @@ namespace PacsHelper
                 Log.Info("push(single) 通道=" + Cfg.Channel + " 正文长度=" + Safe(doc).Length + " 分段成功=" + parts.Ok);
                 // 从 Word 复制下来的内容前缀常带着"影像所见：""诊断意见："等标题文字，直接贴回去会出现两行标签，先剥掉
                 string sA = StripLeadTitle(Safe(f).Trim()), sO = StripLeadTitle(Safe(g).Trim());
-                // 白纸报告（正文为空）：按位置分别写入两段
-                if (doc != null && doc.Trim().Length == 0)
+                // 白纸报告（正文为空）或读不到正文：按位置分别写入两段
+                if (doc == null || doc.Trim().Length == 0)
                 {
                     string[] plan = new string[] { "field" };
                     string used = ""; bool ok = false; string back = "";
@@ -1729,7 +1736,7 @@ namespace PacsHelper
                 if (!parts.Ok)
                 {
                     string dump = DumpFrames("single 模式推送：正文里找不到标题，且正文非空", Cfg.Finding, Cfg.Opinion);
-                    Console.WriteLine("{\"success\":false,\"method\":\"single\",\"message\":" + Json.Esc("报告正文里没有【影像所见/检查所见】和【诊断意见/结论】标题，没法自动写入。（正文前 200 字：" + Trim(OneLine(Safe(doc)), 200) + "）\n诊断信息已写到桌面：" + Safe(dump) + "，请发我。")
+                    Console.WriteLine("{\"success\":false,\"method\":\"single\",\"message\":" + Json.Esc("报告正文里没有【影像所见/检查所见】和【诊断意见/结论】标题，没法自动写入。（正文前 200 字：" + Trim(OneLine(Safe(doc)), 200) + "）\n诊断信息" + DumpWhere(dump) + "，请发我。")
                         + ",\"dump\":" + Json.Esc(Safe(dump)) + "}");
                     return 0;
                 }
@@ -1837,7 +1844,7 @@ namespace PacsHelper
                 Console.WriteLine("{\"success\":false,\"method\":\"single\",\"message\":" + Json.Esc(
                     "推送没成功：PACS 这个报告编辑器把“程序模拟的输入”全部忽略了（你手动能打字，说明报告本身可编辑，但这个自绘控件不认模拟按键/粘贴）。\n请手动粘一次：点进 PACS 报告正文 → Ctrl+A 全选 → Ctrl+V。（剪贴板里是【整篇报告】，已含姓名/设备等表头，与自动写入等效，不会丢内容）\n把下面这个诊断文件发我，我继续想办法。\n"
                     + (clipOk ? "我已经把【影像所见 + 诊断意见】放进剪贴板了：请点进 PACS 报告正文 → Ctrl+A 全选 → Ctrl+V 粘贴，（若只想替换两段，可只选中那两段再粘）\n" : "")
-                    + "诊断信息（含写入前后正文原文）已写到桌面：" + Safe(dumpFail) + "，请发我。")
+                    + "诊断信息（含写入前后正文原文）" + DumpWhere(dumpFail) + "，请发我。")
                     + ",\"dump\":" + Json.Esc(Safe(dumpFail)) + "}");
                 return 0;
             }

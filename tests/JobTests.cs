@@ -214,6 +214,19 @@ public class JobTests
         Assert.Contains("报告医师：李四补充所见补充意见\n", s.Desktop);
     }
 
+    [Fact]
+    public void AssistIntoAnEditorThatTakesNothingFailsThoughTheTextsBeginAlike()
+    {
+        var s = new Sandbox(Single);
+        s.Desktop = s.Desktop.Replace("class=Edit text=检查所见", "class=Edit disabled text=检查所见");
+        Process p = s.Start("assist", "--finding-b64", Sandbox.B64("肝脏大小正常"), "--opinion-b64", Sandbox.B64("肝脏未见异常"));
+        s.WaitLog("assist 字段框");
+        for (int i = 0; i < 60 && !p.HasExited; i++)
+            Sandbox.Xdo("mousemove 900 200 mousedown 1 sleep 0.2 mouseup 1 sleep 1");
+        Assert.StartsWith("{\"success\":false,\"message\":\"" + J("「点哪打哪」写入后 PACS 正文没有变化"), s.Finish(p));
+        Assert.Contains("text=" + WholeReport + "\n", s.Desktop);
+    }
+
     [Theory]
     [InlineData("onediag", "一键诊断_请发给我.txt", "UIA: UIA 不可用（系统缺 UIAutomationCore？）\r\n  MSAA: hr=0x80004005\r\n  菜单:     没检测到弹出菜单")]
     [InlineData("menuprobe", "右键菜单探测_请发给我.txt", "①影像所见框 中心(360,190)\r\n  没检测到弹出菜单")]
