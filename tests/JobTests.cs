@@ -201,15 +201,21 @@ public class JobTests
         Assert.Contains(J("已送到光标处（3 字）"), o);
     }
 
+    // assist: clicks into the whole-report editor each time the hint bar asks, until the program ends
+    static string Assist(Sandbox s, string finding, string opinion)
+    {
+        Process p = s.Start("assist", "--finding-b64", Sandbox.B64(finding), "--opinion-b64", Sandbox.B64(opinion));
+        s.WaitLog("assist 字段框");
+        for (int i = 0; i < 60 && !p.HasExited; i++)
+            Sandbox.Xdo("mousemove 900 200 mousedown 1 sleep 0.2 mouseup 1 sleep 1");
+        return s.Finish(p);
+    }
+
     [Fact]
     public void AssistInsertsBothTextsWhereTheUserClicks()
     {
         var s = new Sandbox(Single);
-        Process p = s.Start("assist", "--finding-b64", Sandbox.B64("补充所见"), "--opinion-b64", Sandbox.B64("补充意见"));
-        s.WaitLog("assist 字段框");
-        for (int i = 0; i < 40 && !p.HasExited; i++)
-            Sandbox.Xdo("mousemove 900 200 mousedown 1 sleep 0.2 mouseup 1 sleep 1");
-        string o = s.Finish(p);
+        string o = Assist(s, "补充所见", "补充意见");
         Assert.StartsWith("{\"success\":true,\"message\":\"" + J("「点哪打哪」已写入并通过校验"), o);
         Assert.Contains("报告医师：李四补充所见补充意见\n", s.Desktop);
     }
@@ -219,11 +225,7 @@ public class JobTests
     {
         var s = new Sandbox(Single);
         s.Desktop = s.Desktop.Replace("class=Edit text=检查所见", "class=Edit disabled text=检查所见");
-        Process p = s.Start("assist", "--finding-b64", Sandbox.B64("肝脏大小正常"), "--opinion-b64", Sandbox.B64("肝脏未见异常"));
-        s.WaitLog("assist 字段框");
-        for (int i = 0; i < 60 && !p.HasExited; i++)
-            Sandbox.Xdo("mousemove 900 200 mousedown 1 sleep 0.2 mouseup 1 sleep 1");
-        Assert.StartsWith("{\"success\":false,\"message\":\"" + J("「点哪打哪」写入后 PACS 正文没有变化"), s.Finish(p));
+        Assert.StartsWith("{\"success\":false,\"message\":\"" + J("「点哪打哪」写入后 PACS 正文没有变化"), Assist(s, "肝脏大小正常", "肝脏未见异常"));
         Assert.Contains("text=" + WholeReport + "\n", s.Desktop);
     }
 
