@@ -203,7 +203,7 @@ namespace PacsHelper
             Log.Info("Picker OnShown");
             // Topmost and foreground are asserted again so the overlay receives keystrokes. A
             // failure is logged and the overlay still shows.
-            try { this.BringToFront(); this.Activate(); W32.SetWindowPos(this.Handle, W32.HWND_TOPMOST, 0, 0, 0, 0, 0x0043u); W32.SetForegroundWindow(this.Handle); this.Focus(); } catch (Exception ex) { Log.Ex("Picker.OnShown", ex); }
+            try { this.BringToFront(); this.Activate(); W32.SetWindowPos(this.Handle, W32.HWND_TOPMOST, 0, 0, 0, 0, W32.SWP_NOSIZE | W32.SWP_NOMOVE | W32.SWP_SHOWWINDOW); W32.SetForegroundWindow(this.Handle); this.Focus(); } catch (Exception ex) { Log.Ex("Picker.OnShown", ex); }
             // A positive value closes the overlay after that many milliseconds, reported as
             // cancelled. Zero or less waits for the user.
             if (_autoCloseMs > 0)

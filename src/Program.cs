@@ -545,8 +545,8 @@ namespace PacsHelper
         static void Walk(System.Text.StringBuilder sb, IntPtr h, int depth, int maxDepth)
         {
             if (depth > maxDepth) return;
-            IntPtr c = W32.GetWindow(h, 5u);   // GW_CHILD
-            for (int g = 0; c != IntPtr.Zero && g < 200; c = W32.GetWindow(c, 2u), g++)   // GW_HWNDNEXT
+            IntPtr c = W32.GetWindow(h, W32.GW_CHILD);
+            for (int g = 0; c != IntPtr.Zero && g < 200; c = W32.GetWindow(c, W32.GW_HWNDNEXT), g++)
             {
                 WinInfo w = Collect.Describe(c);
                 if (w != null)

@@ -108,7 +108,7 @@ namespace PacsHelper
     [StructLayout(LayoutKind.Sequential)]
     public struct RECT { public int Left, Top, Right, Bottom; }
 
-    /* ---------------- 用户32 ---------------- */
+    /* ---------------- user32 ---------------- */
     public static class W32
     {
         /// <summary>
