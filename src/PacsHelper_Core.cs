@@ -295,9 +295,8 @@ namespace PacsHelper
               .Append(" 可用=").Append(Prop(el, UIA_IsEnabledPropertyId));
             // ValuePattern：通过 GetCurrentPatternAs 按 IID 取
             Guid vid = new Guid("a94cd8b1-0844-4cd6-9d2d-640537ab39e9");
-            IntPtr pv = IntPtr.Zero; int hrV = el.GetCurrentPatternAs(UIA_ValuePatternId, ref vid, out pv);
-            r = hrV;
-            sb.Append("\r\n  GetCurrentPatternAs(Value) hr=0x").Append(hrV.ToString("X8")).Append(" ptr=").Append(pv != IntPtr.Zero);
+            IntPtr pv = IntPtr.Zero; r = el.GetCurrentPatternAs(UIA_ValuePatternId, ref vid, out pv);
+            sb.Append("\r\n  GetCurrentPatternAs(Value) hr=0x").Append(r.ToString("X8")).Append(" ptr=").Append(pv != IntPtr.Zero);
             if (r == 0 && pv != IntPtr.Zero)
             {
                 IUIAutomationValuePattern vp = (IUIAutomationValuePattern)Marshal.GetObjectForIUnknown(pv);

@@ -997,7 +997,7 @@ namespace PacsHelper
             {
                 WinInfo w = cands[i];
                 if (i > 0) sb.Append(",");
-                sb.Append("{\"hwnd\":").Append(((long)w.H)).Append(",\"class\":").Append(Json.Esc(w.Cls))
+                sb.Append("{\"hwnd\":").Append((long)w.H).Append(",\"class\":").Append(Json.Esc(w.Cls))
                   .Append(",\"proc\":").Append(Json.Esc(w.Proc))
                   .Append(",\"visible\":").Append(w.Visible ? "true" : "false")
                   .Append(",\"rect\":").Append(Json.Arr(new int[] { w.R.Left, w.R.Top, w.R.Right, w.R.Bottom }))
@@ -1049,7 +1049,7 @@ namespace PacsHelper
             }
 
             // 整篇编辑器：两次框选落在同一个文字控件上
-            if (mode1 == "win" && mode2 == "win" && w1 != null && w2 != null && (IntPtr)w1.H == w2.H)
+            if (mode1 == "win" && mode2 == "win" && w1 != null && w2 != null && w1.H == w2.H)
             {
                 long inter = IntersectAreaRects(r1, r2);
                 long a1 = (long)(r1[2] - r1[0]) * (r1[3] - r1[1]);
