@@ -1082,11 +1082,11 @@ namespace PacsHelper
                             + ",\"config\":{\"finding_rect\":" + Json.Arr(r1) + ",\"opinion_rect\":" + Json.Arr(r2) + "}}");
                     else
                     {
-                        string dump3 = DumpFrames("框选：正文里没有【影像所见/检查所见】【诊断意见/结论】标题", r1, r2,
+                        string dump = DumpFrames("框选：正文里没有【影像所见/检查所见】【诊断意见/结论】标题", r1, r2,
                             "读到正文(" + Safe(sv).Length + "字)=[" + Trim(OneLine(Safe(sv)), 600) + "]");
                         Console.WriteLine("{\"success\":true,\"finding_text\":\"\",\"opinion_text\":\"\",\"mode\":\"single\",\"message\":" +
                             Json.Esc("框选成功（没读到你报告里的标题文字，但这不影响写入：推送时会提示你点一下书写区，我自动填字）。\n"
-                                + "诊断文件" + DumpWhere(dump3)) + ",\"config\":{\"finding_rect\":" + Json.Arr(r1) + ",\"opinion_rect\":" + Json.Arr(r2) + "}}");
+                                + "诊断文件" + DumpWhere(dump)) + ",\"config\":{\"finding_rect\":" + Json.Arr(r1) + ",\"opinion_rect\":" + Json.Arr(r2) + "}}");
                     }
                     return 0;
                 }
@@ -1177,14 +1177,14 @@ namespace PacsHelper
             }
 
             // 兜底：同进程（否则跨进程）里 P1 的控件
-            var e5 = pid != 0 ? Collect.Candidates(r[0], r[1], r[2], r[3], 1, false, pid)
-                              : Collect.Candidates(r[0], r[1], r[2], r[3], 1, false, 0);
-            WinInfo b5 = Collect.BestInRect(e5, r[0], r[1], r[2], r[3]);
-            if (b5 == null) b5 = Collect.BestInRect(Collect.Candidates(r[0], r[1], r[2], r[3], 1, false, 0), r[0], r[1], r[2], r[3]);
-            if (b5 != null && b5.Prio == 1)
+            var lowCands = pid != 0 ? Collect.Candidates(r[0], r[1], r[2], r[3], 1, false, pid)
+                                    : Collect.Candidates(r[0], r[1], r[2], r[3], 1, false, 0);
+            WinInfo lowBest = Collect.BestInRect(lowCands, r[0], r[1], r[2], r[3]);
+            if (lowBest == null) lowBest = Collect.BestInRect(Collect.Candidates(r[0], r[1], r[2], r[3], 1, false, 0), r[0], r[1], r[2], r[3]);
+            if (lowBest != null && lowBest.Prio == 1)
             {
-                win = b5; channel = "win"; prio = 1;
-                Log.Info("低置信度兜底(P1) " + Hex(b5.H) + " [" + b5.Cls + "]");
+                win = lowBest; channel = "win"; prio = 1;
+                Log.Info("低置信度兜底(P1) " + Hex(lowBest.H) + " [" + lowBest.Cls + "]");
                 return true;
             }
 
@@ -1473,7 +1473,7 @@ namespace PacsHelper
         }
 
         // 剪贴板被占用时统一返回的失败 JSON（提示要等一会再试，而不是让人手动粘贴）
-        static void failClip()
+        static void FailClip()
         {
             Console.WriteLine("{\"success\":false,\"method\":\"single\",\"message\":" + Json.Esc("剪贴板被别的程序占着，暂时写不进去，请稍后重试。") + "}");
         }
@@ -1646,10 +1646,10 @@ namespace PacsHelper
                 Doc.Parts parts = Doc.Split(doc);
                 if (!parts.Ok)
                 {
-                    string dump0 = DumpFrames("single 模式提取：正文里找不到【影像所见/检查所见】【诊断意见/结论】标题", Cfg.Finding, Cfg.Opinion);
+                    string dump = DumpFrames("single 模式提取：正文里找不到【影像所见/检查所见】【诊断意见/结论】标题", Cfg.Finding, Cfg.Opinion);
                     Console.WriteLine("{\"success\":false,\"message\":" + Json.Esc("读到了报告正文，但里面没有【影像所见/检查所见】和【诊断意见/结论】标题，没法自动分段。\n"
-                        + "正文前 200 字：" + Trim(OneLine(doc), 200) + "\n\n诊断信息" + DumpWhere(dump0) + "，请发我。")
-                        + ",\"dump\":" + Json.Esc(Safe(dump0)) + ",\"exam\":\"\"}");
+                        + "正文前 200 字：" + Trim(OneLine(doc), 200) + "\n\n诊断信息" + DumpWhere(dump) + "，请发我。")
+                        + ",\"dump\":" + Json.Esc(Safe(dump)) + ",\"exam\":\"\"}");
                     return 0;
                 }
                 // 只读取 PACS 的文字，PACS 侧保持不动

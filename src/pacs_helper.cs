@@ -504,7 +504,7 @@ namespace PacsHelper
             return all;
         }
 
-        public static int DirectChildCount(IntPtr h)
+        public static int DescendantCount(IntPtr h)
         {
             int n = 0;
             W32.EnumProc cb = null;
@@ -614,7 +614,7 @@ namespace PacsHelper
                 wi.R = rr;
                 wi.Visible = W32.IsWindowVisible(h);
                 wi.Enabled = W32.IsWindowEnabled(h);
-                wi.ChildCount = DirectChildCount(h);
+                wi.ChildCount = DescendantCount(h);
                 wi.IsLeaf = (wi.ChildCount == 0);
                 wi.TextLen = W32.TextLen(h);
                 // Text is read only for a positive length; if that read fails, Text stays "".
